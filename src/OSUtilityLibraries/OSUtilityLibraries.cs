@@ -304,4 +304,12 @@ namespace OSUtilityLibraries
         [JsonProperty("areas-of-expertise")]
         public List<string> AreasOfExpertise { get; set; }
     }
+
+    // Company Simple Data (Übergabe WebSelektion -> Datenübernahme)
+    public class OSCompSimpleData
+    {
+        public int ID { get; set; }
+
+        public string CompanyName { get; set; }
+    }
 }

@@ -75,9 +75,9 @@ namespace evbeTia
             OSLib = new OptiServerLib
             {
                 //API-Server
-                HttpHost = "https://deploy.optiserver.example",
-                ApiHost = "https://deploy.ws.optiserver.example",
-                WSHost = "wss://deploy.ws.optiserver.example",
+                HttpHost = System.Configuration.ConfigurationManager.AppSettings["OSHttpHost"] ?? "https://deploy.optiserver.example",
+                ApiHost = System.Configuration.ConfigurationManager.AppSettings["OSApiHost"] ?? "https://deploy.ws.optiserver.example",
+                WSHost = System.Configuration.ConfigurationManager.AppSettings["OSWSHost"] ?? "wss://deploy.ws.optiserver.example",
                 //Lizenzdatei
                 LicDat = "OptiServer.lic",
                 //OptiServer-Logdatei
@@ -359,7 +359,7 @@ namespace evbeTia
             // Hook up the Elapsed event for the timer.
             BlockTimer.Elapsed += OnBlockTimedEvent;
             BlockTimer.AutoReset = true;
-            BlockTimer.Enabled = false;
+            BlockTimer.Enabled = true;
 
             //prüfen ob Update der extension.modul.vendor.api vorhanden ist
             OSLib.OptiUpdateCheck();
