@@ -58,9 +58,18 @@ namespace OSUtilityLibraries
                 client.Headers[HttpRequestHeader.ContentType] = "application/json";
                 if (!String.IsNullOrEmpty(token))
                     client.Headers[HttpRequestHeader.Authorization] = "Bearer " + token;
-                if (method == "GET")
-                    return client.DownloadString(ApiHost + path);
-                return client.UploadString(ApiHost + path, method, JsonConvert.SerializeObject(body ?? new object()));
+                try
+                {
+                    if (method == "GET")
+                        return client.DownloadString(ApiHost + path);
+                    return client.UploadString(ApiHost + path, method, JsonConvert.SerializeObject(body ?? new object()));
+                }
+                catch (WebException e) when (e.Response != null)
+                {
+                    //Fehlerantwort freigeben, sonst bleibt die Verbindung zum Server belegt
+                    e.Response.Close();
+                    throw;
+                }
             }
         }
 

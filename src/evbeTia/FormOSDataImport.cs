@@ -24,13 +24,6 @@ namespace evbeTia
             StartPosition = System.Windows.Forms.FormStartPosition.Manual;
             System.Windows.Forms.Button btnImport = new System.Windows.Forms.Button { Text = "Importieren", Dock = System.Windows.Forms.DockStyle.Bottom };
             btnImport.Click += (s, e) => Import();
-            grid.DataBindingComplete += (s, e) =>
-            {
-                //den zuletzt bereitgestellten Export vorauswählen
-                grid.ClearSelection();
-                foreach (System.Windows.Forms.DataGridViewRow row in grid.Rows)
-                    row.Selected = ((OSExports)row.DataBoundItem).ID.ToString() == ExportID;
-            };
             Controls.Add(grid);
             Controls.Add(btnImport);
         }
@@ -39,6 +32,15 @@ namespace evbeTia
         {
             base.OnLoad(e);
             grid.DataSource = OSLib.GetExports();
+        }
+
+        protected override void OnShown(System.EventArgs e)
+        {
+            base.OnShown(e);
+            //den zuletzt bereitgestellten Export vorauswählen
+            grid.ClearSelection();
+            foreach (System.Windows.Forms.DataGridViewRow row in grid.Rows)
+                row.Selected = ((OSExports)row.DataBoundItem).ID.ToString() == ExportID;
         }
 
         private void Import()
