@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests
 {
-    public class DatabaseTests : HostTest
+    public partial class JobTests : HostTest
     {
         private string counts;
 
@@ -18,6 +18,7 @@ namespace Tests
         public void BlacklistPutsBlockedAddressesIntoQuery()
         {
             StartRegistered();
+            SignIn("eva.berg@kunde.example", "Eva", "Berg");
             Sql("DROP TABLE IF EXISTS dbo.OptiServerChange");
             BlockForm("Alle");
             Module.ExecBlacklist();
@@ -35,6 +36,7 @@ namespace Tests
         public void BlacklistCountsEachBlockedIdOnceAndReportsNone()
         {
             StartRegistered();
+            SignIn("eva.berg@kunde.example", "Eva", "Berg");
             Sql("DROP TABLE IF EXISTS dbo.OptiServerChange");
             Sql("insert into ADDRESSES (COMPANY, OPTISERVERID) values ('Weber Filiale', 1002)");
             BlockForm("Nur neue");

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests
 {
-    public class FormsTests : HostTest
+    public partial class JobTests : HostTest
     {
         [Fact]
         public void HelpOpensInViewer()

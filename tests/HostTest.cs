@@ -25,8 +25,9 @@ namespace Tests
         protected static string LicenceFile { get { return AppDomain.CurrentDomain.BaseDirectory + "Users/ADMIN/OptiServer.lic"; } }
         protected readonly List<string> Seen = new List<string>();
         private readonly List<KeyValuePair<string, Action<Form>>> answers = new List<KeyValuePair<string, Action<Form>>>();
-        private readonly HashSet<Form> handled = new HashSet<Form>();
-        private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
+        private static readonly HashSet<Form> handled = new HashSet<Form>();
+        private static System.Windows.Forms.Timer timer;
+        private static HostTest current;
         protected Host Host;
         protected dynamic Module;
 
@@ -35,12 +36,14 @@ namespace Tests
             // The program's base directory ends with a separator (the plug-in appends to it); the test host's does not.
             AppDomainSetup setup = (AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(AppDomain.CurrentDomain);
             setup.ApplicationBase = setup.ApplicationBase.TrimEnd('/') + "/";
+            // Dialogs of the socket threads can outlive a test: they are answered by whichever test runs.
+            timer = new System.Windows.Forms.Timer { Interval = 100, Enabled = true };
+            timer.Tick += (s, e) => current.Answer();
         }
 
         protected HostTest()
         {
-            timer.Tick += (s, e) => Answer();
-            timer.Start();
+            current = this;
         }
 
         protected void On(string key, Action<Form> answer)
@@ -126,7 +129,7 @@ namespace Tests
             using (WebClient client = new WebClient())
             {
                 client.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
-                return client.UploadString("http://127.0.0.1:8091" + path, form);
+                return System.Threading.Tasks.Task.Run(() => client.UploadString("http://127.0.0.1:8091" + path, form)).Result;
             }
         }
 
@@ -159,7 +162,6 @@ namespace Tests
         public void Dispose()
         {
             Stop();
-            timer.Dispose();
         }
     }
 }

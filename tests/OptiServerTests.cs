@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests
 {
-    public class OptiServerTests : HostTest
+    public partial class JobTests : HostTest
     {
         [Fact]
         public void StartOffersUnlockThenSelectionWithCompanyKey()
