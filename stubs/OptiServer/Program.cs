@@ -37,7 +37,6 @@ namespace OptiServer
         public static void Main(string[] args)
         {
             data = JsonConvert.DeserializeObject<Data>(File.ReadAllText(args[1]));
-            ThreadPool.SetMinThreads(32, 32);
             HttpServer server = new HttpServer(IPAddress.Loopback, int.Parse(args[0]));
             server.AddWebSocketService<Socket>("/ws");
             server.OnGet += (s, e) => Handle(e);
