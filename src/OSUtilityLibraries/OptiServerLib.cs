@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Text;
-using System.Threading;
 using Cobra.Common;
 using Cobra.Common.Database.Interfaces;
 using Newtonsoft.Json;
@@ -59,9 +58,6 @@ namespace OSUtilityLibraries
                 client.Headers[HttpRequestHeader.ContentType] = "application/json";
                 if (!String.IsNullOrEmpty(token))
                     client.Headers[HttpRequestHeader.Authorization] = "Bearer " + token;
-                SynchronizationContext context = SynchronizationContext.Current;
-                //ohne den SynchronizationContext der Oberfläche, die während des Aufrufs blockiert ist (Mono setzt dort sonst fort)
-                SynchronizationContext.SetSynchronizationContext(null);
                 try
                 {
                     if (method == "GET")
@@ -73,10 +69,6 @@ namespace OSUtilityLibraries
                     //Fehlerantwort freigeben, sonst bleibt die Verbindung zum Server belegt
                     e.Response.Close();
                     throw;
-                }
-                finally
-                {
-                    SynchronizationContext.SetSynchronizationContext(context);
                 }
             }
         }
