@@ -129,7 +129,7 @@ namespace Tests
             using (WebClient client = new WebClient())
             {
                 client.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
-                return System.Threading.Tasks.Task.Run(() => client.UploadString("http://127.0.0.1:8091" + path, form)).Result;
+                return client.UploadString("http://127.0.0.1:8091" + path, form);
             }
         }
 

@@ -71,7 +71,7 @@ namespace CobraHost
         {
             // Mono continues its own socket I/O on the synchronization context current on a pool thread; a
             // dialog shown on a socket thread would leave the WinForms one there, which no thread pumps.
-            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
+            WindowsFormsSynchronizationContext.AutoInstall = false;
             Host host = new Host();
             CobraMain.UnitOfWorkProvider.DefaultUnitOfWork.SQLConnectionString = ConfigurationManager.ConnectionStrings["cobra"].ConnectionString;
             CobraMain.CobraStatusInfo.DatabaseOpen = false;

@@ -167,7 +167,6 @@ namespace OptiServer
                 status = 401;
             }
             byte[] bytes = Encoding.UTF8.GetBytes(result as string ?? JsonConvert.SerializeObject(result));
-            e.Response.KeepAlive = false;
             e.Response.StatusCode = status;
             e.Response.ContentType = type + "; charset=utf-8";
             e.Response.ContentLength64 = bytes.Length;
