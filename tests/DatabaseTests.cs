@@ -55,6 +55,12 @@ namespace Tests
             {
                 Sql("update ADDRESSES set OPTISERVERID = 1002 where ID = 3");
             }
+
+            Seen.Clear();
+            Module.OSLib.CobraOSID = "OPTISERVER_ID";
+            Module.ExecBlacklist();
+            Assert.True(Saw("Fehler bei der Prüfung der Werbeverweigerer"));
+            Assert.False(Saw("keinen Werbeverweigerer"));
         }
 
         [Fact]

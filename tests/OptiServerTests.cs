@@ -78,8 +78,10 @@ namespace Tests
         {
             StartRegistered();
             SignIn("eva.berg@kunde.example", "Eva", "Berg");
+            Form browser = Module.cOS;
+            On("steht zum Download bereit", f => Click(f, "OK"));
             Post("/export", "token=" + Module.OSLib.AuthToken + "&name=Berlin&place=Berlin");
-            WaitFor(() => Saw("'Berlin' steht zum Download bereit!"));
+            WaitFor(() => Saw("'Berlin' steht zum Download bereit!") && browser.IsDisposed);
             int before = (int)Sql("select count(*) from ADDRESSES");
 
             Module.ExecDataImport();

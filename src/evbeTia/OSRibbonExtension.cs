@@ -117,9 +117,9 @@ namespace evbeTia
                         System.Windows.Forms.DialogResult dr;
                         OSExports exp = OSLib.GetExport(sExportID);
                         dr = System.Windows.Forms.MessageBox.Show("'" + exp.Name + "' steht zum Download bereit!", "OptiServer-Export", buttons);
-                        if (dr == System.Windows.Forms.DialogResult.Yes)
+                        if (dr == System.Windows.Forms.DialogResult.OK)
                         {
-                            //#8 Alternative 2: Export nur vom OSclient holen lassen, der die Websocketmeldung 'export.available' empfängt und ja aufruft!
+                            //#8 Alternative 2: Export nur vom OSclient holen lassen, der die Websocketmeldung 'export.available' empfängt und bestätigt!
                             cOS.Invoke(new CloseDelegate(cOS.Close));
                             ExportTimer.Enabled = true;
                         }
@@ -186,7 +186,7 @@ namespace evbeTia
                     GetOSActivation();
                     OSLib.WSClose();
                     OSLib.WSConnect();
-                    sw_log.WriteLine(DateTime.Now.ToString("dd.MM.yyyy HH:mm") + ": Websocket-Message: Der OptiServer - User '" + OptiUserInfo.Firstname + " " + OptiUserInfo.Lastname + "' hat sich angemeldet!");
+                    sw_log.WriteLine(DateTime.Now.ToString("dd.MM.yyyy HH:mm") + ": Websocket-Message: Der OptiServer - User '" + OptiUserInfo?.Firstname + " " + OptiUserInfo?.Lastname + "' hat sich angemeldet!");
                     sw_log.Flush();
                     ExportTimer.Enabled = true;
                 }
@@ -197,7 +197,7 @@ namespace evbeTia
                     if (GetJWTUser(OSLib.ApiToken) == GetJWTUser(ws_mes.Payload.Token))
                     {
                         //andere Nutzer               
-                        System.Windows.Forms.MessageBox.Show("Der OptiServer-User '" + OptiUserInfo.Firstname + " " + OptiUserInfo.Lastname + "' hat sich an einem anderen Client eingeloggt!\n\nSie werden jetzt vom OptiServer abgemeldet!", "", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                        System.Windows.Forms.MessageBox.Show("Der OptiServer-User '" + OptiUserInfo?.Firstname + " " + OptiUserInfo?.Lastname + "' hat sich an einem anderen Client eingeloggt!\n\nSie werden jetzt vom OptiServer abgemeldet!", "", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
                         // Socket events arrive off the UI thread, so the forms are closed through
                         // Invoke. Invoke needs a window handle, which is why IsHandleCreated is
                         // checked first.
@@ -687,10 +687,10 @@ namespace evbeTia
                     }
                 }
             }
-            else
+            else if (CountALL == 0)
                 System.Windows.Forms.MessageBox.Show("Sie haben aktuell keinen Werbeverweigerer in ihrem Bestand!", "OptiServer - Recherche Werbeverweigerer", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
 
-            System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
+            System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.Default;
         }
 
         public void ExecProduktInfo()
@@ -901,8 +901,10 @@ namespace evbeTia
                         da = new SqlDataAdapter(command);
                         da.Fill(dtALL);
                     }
-                    catch (Exception)
+                    catch (Exception e)
                     {
+                        CountALL = -1;
+                        System.Windows.Forms.MessageBox.Show("Fehler bei der Prüfung der Werbeverweigerer!\n" + e.Message, "", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
                     }
                 }
             }
