@@ -113,10 +113,8 @@ namespace evbeTia
                     {
                         sExportID = ws_mes.Payload.ExportId;
                         //#8 Alternative 2
-                        System.Windows.Forms.MessageBoxButtons buttons = System.Windows.Forms.MessageBoxButtons.OK;
-                        System.Windows.Forms.DialogResult dr;
                         OSExports exp = OSLib.GetExport(sExportID);
-                        dr = System.Windows.Forms.MessageBox.Show("'" + exp.Name + "' steht zum Download bereit!", "OptiServer-Export", buttons);
+                        System.Windows.Forms.DialogResult dr = System.Windows.Forms.MessageBox.Show("'" + exp.Name + "' steht zum Download bereit!", "OptiServer-Export", System.Windows.Forms.MessageBoxButtons.OK);
                         if (dr == System.Windows.Forms.DialogResult.OK)
                         {
                             //#8 Alternative 2: Export nur vom OSclient holen lassen, der die Websocketmeldung 'export.available' empfängt und bestätigt!
@@ -378,10 +376,6 @@ namespace evbeTia
                       .Replace("_", "/")
                       .Replace("-", "+") +
                       new string('=', (4 - base64JWTPayload.Length % 4) % 4)));
-                var b64JWTPayload = Convert.FromBase64String(base64JWTPayload
-                      .Replace("_", "/")
-                      .Replace("-", "+") +
-                      new string('=', (4 - base64JWTPayload.Length % 4) % 4));
                 // The user id from the decoded JSON payload is what identifies a user across
                 // tokens. The raw token strings differ for each login.
                 JWTInfo jwt = OSLib.GetJWTInfo(sJWTPayload);
@@ -465,7 +459,6 @@ namespace evbeTia
         {
             var setting = CobraMain.Container.ResolveType<ISettings>();
             var user = CobraMain.Container.ResolveType<IUserManagement>();
-            var sysPath = setting.SystemDirectory;
             var userPath = setting.UserDirctory + user.CurrentUser.Shortname;
             try
             {
@@ -477,11 +470,9 @@ namespace evbeTia
                 {
                     if (!String.IsNullOrEmpty(OSLib.ApiToken))
                         sr.WriteLine(Encrypt.EncryptString(OSLib.ApiToken, "LICENCE_KEY_PLACEHOLDER"));
-                    int i = 0;
                     foreach (string str in OSLib.ListApiToken)
                     {
                         sr.WriteLine(Encrypt.EncryptString(str, "LICENCE_KEY_PLACEHOLDER"));
-                        i++;
                     }
                 }
                 sr.Close();
@@ -500,7 +491,6 @@ namespace evbeTia
             string line;
             List<string> input = new List<string>();
             StreamReader sr;
-            string exception;
             try
             {
                 // The per-user file takes precedence over the one in the system directory. If
@@ -517,9 +507,8 @@ namespace evbeTia
 
                 sr.Close();
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                exception = e.Message;
             }
 
             // No lines means not registered, so only the unlock command is offered.
@@ -664,9 +653,8 @@ namespace evbeTia
                                 command.CommandText = "update dbo.OptiServerChange set osc_check = 1";
                                 command.ExecuteNonQuery();
                             }
-                            catch (Exception e) 
+                            catch (Exception) 
                             {
-                                string error = e.Message;
                                 System.Windows.Forms.MessageBox.Show("Fehler bei der Recherche der Werbeverweigerer!", "", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
                             }
                         }
