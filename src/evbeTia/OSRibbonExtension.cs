@@ -462,20 +462,20 @@ namespace evbeTia
             var userPath = setting.UserDirctory + user.CurrentUser.Shortname;
             try
             {
-                StreamWriter sr = new StreamWriter(userPath + "\\" + OSLib.LicDat );
+                StreamWriter sw = new StreamWriter(userPath + "\\" + OSLib.LicDat );
                 // Each line is encrypted on its own, and GetOSActivation decrypts line by line
                 // with the same key.
-                sr.WriteLine(Encrypt.EncryptString(OSLib.CompanyKey, "LICENCE_KEY_PLACEHOLDER"));
+                sw.WriteLine(Encrypt.EncryptString(OSLib.CompanyKey, "LICENCE_KEY_PLACEHOLDER"));
                 if (type == 0)  //schreiben bei Personalisierung, bei Deaktivierung wird nur der CompanyKey geschrieben
                 {
                     if (!String.IsNullOrEmpty(OSLib.ApiToken))
-                        sr.WriteLine(Encrypt.EncryptString(OSLib.ApiToken, "LICENCE_KEY_PLACEHOLDER"));
+                        sw.WriteLine(Encrypt.EncryptString(OSLib.ApiToken, "LICENCE_KEY_PLACEHOLDER"));
                     foreach (string str in OSLib.ListApiToken)
                     {
-                        sr.WriteLine(Encrypt.EncryptString(str, "LICENCE_KEY_PLACEHOLDER"));
+                        sw.WriteLine(Encrypt.EncryptString(str, "LICENCE_KEY_PLACEHOLDER"));
                     }
                 }
-                sr.Close();
+                sw.Close();
             }
             catch (Exception e)
             {
@@ -628,8 +628,8 @@ namespace evbeTia
                 if (dr != System.Windows.Forms.DialogResult.Cancel)
                 {
                     var QI = CobraMain.Container.ResolveType<IQueryInfo>();
-                    string sql = CobraMain.UnitOfWorkProvider.DefaultUnitOfWork.SQLConnectionString;
-                    using (SqlConnection conn = new SqlConnection(sql))
+                    string connectionString = CobraMain.UnitOfWorkProvider.DefaultUnitOfWork.SQLConnectionString;
+                    using (SqlConnection conn = new SqlConnection(connectionString))
                     {
                         conn.Open();
 
@@ -748,13 +748,13 @@ namespace evbeTia
         public void ExecDataCompare()
         {
             var qryCont = CobraMain.Container.ResolveType<IQueryController>();
-            int cntADRID1 = qryCont.GetQueryAddressCount();
-            int cntADRID2 = 0;
+            int cntQueryADRID = qryCont.GetQueryAddressCount();
+            int cntBlacklistADRID = 0;
             // The blocking-list count is only queried from cobra version 19 on. Older versions
             // compare only the current search.
             if (OSLib.CobraVersion >= 19)
-                cntADRID2 = OSLib.GetAnzBlacklist();
-            if ((cntADRID1 > 0) || (cntADRID2 > 0))
+                cntBlacklistADRID = OSLib.GetAnzBlacklist();
+            if ((cntQueryADRID > 0) || (cntBlacklistADRID > 0))
             {
                 System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
                 cExp = new FormOSDataExport() { OSLib = this.OSLib };
@@ -821,8 +821,8 @@ namespace evbeTia
         private void InsertOptiBlocks(DataTable dtOSB, ref DataTable dtALL, ref DataTable dtNEW, ref int CountALL, ref int CountNEW)
         {
             //neue Sperren in Bestanändige Tabelle Insert
-            string sql = CobraMain.UnitOfWorkProvider.DefaultUnitOfWork.SQLConnectionString;
-            using (SqlConnection conn = new SqlConnection(sql))
+            string connectionString = CobraMain.UnitOfWorkProvider.DefaultUnitOfWork.SQLConnectionString;
+            using (SqlConnection conn = new SqlConnection(connectionString))
             {
                 conn.Open();
                 using (SqlBulkCopy bulkCopy = new SqlBulkCopy(conn))
