@@ -242,7 +242,7 @@ namespace OSUtilityLibraries
         public string Text { get; set; }
     }
 
-    // Company Legall Data
+    // Company Legal Data
     public class OSCompLegal
     {
         [JsonProperty("legal-form")]

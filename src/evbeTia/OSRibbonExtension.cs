@@ -100,24 +100,23 @@ namespace evbeTia
             {
                 sw_log.WriteLine(DateTime.Now.ToString("dd.MM.yyyy HH:mm") + ": Websocket-Message: " + ws_mes.Destination);
                 sw_log.Flush();
-                //#8 Alternative 2 (meldet dem anderen offenen Client auch ob ein Export bereitsteht):
+                //meldet dem anderen offenen Client auch, ob ein Export bereitsteht:
                 if ((ws_mes.Destination == "export-available") || (ws_mes.Destination == "export-configure"))
                 {
                     //ExportID muss hier gestasht werden, weil sie anschl. überschrieben wird!
                     if (ws_mes.Destination == "export-configure")
                     {
-                        //#8 Alternative 2: Websocketmeldung 'export.configure' an andere Clients senden!
+                        //Websocketmeldung 'export.configure' an andere Clients senden!
                         OSLib.BuildExport(ws_mes.Payload.ExportId);
                     }
                     else
                     {
                         sExportID = ws_mes.Payload.ExportId;
-                        //#8 Alternative 2
                         OSExports exp = OSLib.GetExport(sExportID);
                         System.Windows.Forms.DialogResult dr = System.Windows.Forms.MessageBox.Show("'" + exp.Name + "' steht zum Download bereit!", "OptiServer-Export", System.Windows.Forms.MessageBoxButtons.OK);
                         if (dr == System.Windows.Forms.DialogResult.OK)
                         {
-                            //#8 Alternative 2: Export nur vom OSclient holen lassen, der die Websocketmeldung 'export.available' empfängt und bestätigt!
+                            //Export nur vom OSclient holen lassen, der die Websocketmeldung 'export.available' empfängt und bestätigt!
                             cOS.Invoke(new CloseDelegate(cOS.Close));
                             ExportTimer.Enabled = true;
                         }
